@@ -82,6 +82,24 @@ private void TIME1_Elapsed(object sender, ElapsedEventArgs e)
 		TIMEUP = true;
 	}
 
+	// Api
+	public HRESULT Init()
+	{
+		Bridge = new USB2IIC.USB2IICcom_EXEClass();
+		Bridge.BridgeConnect += OnBridgeConnect;
+		ENUMD = false;
+		TIMEUP = false;
+		TIME1.Interval = 3000;
+		TIME1.Start();
+		Bridge.EnumBridge();
+		while (!ENUMD && !TIMEUP) System.Threading.Thread.Sleep(10);
+		TIME1.Stop();
+		if (!ENUMD) return HRESULT.E_FAIL;
+		PolingTimer.Interval = poling_time;
+		PolingTimer.Enabled = true;
+		return HRESULT.S_OK;
+	}
+
 	public void Uninit()
 	{
 		Bridge = null;
