@@ -6,7 +6,7 @@
 
 #define QUEUE_SIZE 256
 
-typedef struct { void *hwnd; unsigned int message; uintptr_t wParam; intptr_t lParam; } MSG;
+typedef struct { void *hwnd; unsigned int message; uintptr_t wParam; intptr_t lParam; unsigned int time; struct { int x, y; } pt; } MSG;
 
 static MSG queue[QUEUE_SIZE];
 static unsigned int head, count;

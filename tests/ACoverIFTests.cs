@@ -7,7 +7,7 @@ using static ACoverIF.HRESULT;
 
 public class ACoverIFTests
 {
-    struct MSG { public IntPtr hwnd; public uint message; public IntPtr wParam; public IntPtr lParam; }
+    struct MSG { public IntPtr hwnd; public uint message; public IntPtr wParam; public IntPtr lParam; public uint time; public int ptX, ptY; }
 
     [DllImport("user32.dll")]
     static extern int PeekMessage(out MSG msg, IntPtr hwnd, uint min, uint max, uint remove);
