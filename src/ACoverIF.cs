@@ -54,22 +54,22 @@ public class ACoverIF
 
     private void PolingTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
-        byte u6 = 0;
+        byte keyStatus;
         if (RapRead(1, 0x2, 1))
         {
-            u6 = ReadIICdata[0];
+            keyStatus = ReadIICdata[0];
         }
-        else u6 = 0xff;
+        else keyStatus = 0xff;
 
-        if (u6 == 1)
+        if (keyStatus == 1)
         {
                 PostMessage(FWHND, 0x0400 + 1, (IntPtr)0x0, (IntPtr)0);
         }
-        else if (u6 == 2)
+        else if (keyStatus == 2)
         {
             PostMessage(FWHND, 0x0400 + 1, (IntPtr)0x1, (IntPtr)0);
         }
-        else if (u6 == 3)
+        else if (keyStatus == 3)
         {
                 PostMessage(FWHND, 0x0400 + 1, (IntPtr)0x0, (IntPtr)0);
                 PostMessage(FWHND, 0x0400 + 1, (IntPtr)0x1, (IntPtr)0);
