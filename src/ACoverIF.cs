@@ -15,7 +15,7 @@ namespace ACoverIF
 public class ACoverIF
 {
 
-    IntPtr FWHND;
+    IntPtr EventWindow;
     USB2IIC.USB2IICcom_EXEClass Bridge;
 
     public double poling_time = 500.0;
@@ -63,16 +63,16 @@ public class ACoverIF
 
         if (keyStatus == 1)
         {
-                PostMessage(FWHND, 0x0400 + 1, (IntPtr)0x0, (IntPtr)0);
+                PostMessage(EventWindow, 0x0400 + 1, (IntPtr)0x0, (IntPtr)0);
         }
         else if (keyStatus == 2)
         {
-            PostMessage(FWHND, 0x0400 + 1, (IntPtr)0x1, (IntPtr)0);
+            PostMessage(EventWindow, 0x0400 + 1, (IntPtr)0x1, (IntPtr)0);
         }
         else if (keyStatus == 3)
         {
-                PostMessage(FWHND, 0x0400 + 1, (IntPtr)0x0, (IntPtr)0);
-                PostMessage(FWHND, 0x0400 + 1, (IntPtr)0x1, (IntPtr)0);
+                PostMessage(EventWindow, 0x0400 + 1, (IntPtr)0x0, (IntPtr)0);
+                PostMessage(EventWindow, 0x0400 + 1, (IntPtr)0x1, (IntPtr)0);
         }
 
     }
@@ -134,7 +134,7 @@ private void TIME1_Elapsed(object sender, ElapsedEventArgs e)
 	// Api
 	public void RegisterEventWindow(IntPtr hwnd)
 	{
-		FWHND = hwnd;
+		EventWindow = hwnd;
 	}
 
     // Api
