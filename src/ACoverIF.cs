@@ -24,7 +24,7 @@ public class ACoverIF
     [DllImport("user32.dll", EntryPoint = "PostMessage")]
     private static extern IntPtr PostMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
-    private Timer TIME1 = new Timer();
+    private Timer EnumTimer = new Timer();
 	
     private bool TIMEUP = false;
 
@@ -46,7 +46,7 @@ public class ACoverIF
 
     public ACoverIF()
     {
-        TIME1.Elapsed += new ElapsedEventHandler(TIME1_Elapsed);
+        EnumTimer.Elapsed += new ElapsedEventHandler(EnumTimer_Elapsed);
         PolingTimer.Elapsed += new System.Timers.ElapsedEventHandler(PolingTimer_Elapsed);
         PolingTimer.Interval = poling_time;
         PolingTimer.Enabled = false;
@@ -77,7 +77,7 @@ public class ACoverIF
 
     }
 
-private void TIME1_Elapsed(object sender, ElapsedEventArgs e)
+private void EnumTimer_Elapsed(object sender, ElapsedEventArgs e)
 	{
 		TIMEUP = true;
 	}
@@ -89,11 +89,11 @@ private void TIME1_Elapsed(object sender, ElapsedEventArgs e)
 		Bridge.BridgeConnect += OnBridgeConnect;
 		ENUMD = false;
 		TIMEUP = false;
-		TIME1.Interval = 3000;
-		TIME1.Start();
+		EnumTimer.Interval = 3000;
+		EnumTimer.Start();
 		Bridge.EnumBridge();
 		while (!ENUMD && !TIMEUP) System.Threading.Thread.Sleep(10);
-		TIME1.Stop();
+		EnumTimer.Stop();
 		if (!ENUMD) return HRESULT.E_FAIL;
 		PolingTimer.Interval = poling_time;
 		PolingTimer.Enabled = true;
