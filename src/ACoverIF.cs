@@ -229,7 +229,7 @@ private void EnumTimer_Elapsed(object sender, ElapsedEventArgs e)
         ENUMD = true;
     }
 
-    bool RapRead(int DeviceiD, byte RapAddress, byte Readcount)
+    bool RapRead(int DeviceID, byte RapAddress, byte Readcount)
     {
         object d_ref = null;
         int DEV;
@@ -237,7 +237,7 @@ private void EnumTimer_Elapsed(object sender, ElapsedEventArgs e)
 
 
         w_value[0] = RapAddress;
-        if (DeviceiD == 0) DEV = 0x2A;
+        if (DeviceID == 0) DEV = 0x2A;
         else DEV = 0x2B;
 
         if (Bridge.ReadIICdataReg(ID, DEV, w_value, (int)Readcount, ref d_ref) == 0x22)
