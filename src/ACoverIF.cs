@@ -163,7 +163,7 @@ private void EnumTimer_Elapsed(object sender, ElapsedEventArgs e)
             {
                 if (brightnessOn != 0) writebuf[0] = 0x3F;
                 if (transitionMs > 4096) transitionMs = 4096;
-                else transitionMs = (short)(256.0 / ((double)transitionMs / 16.0));
+                else transitionMs = (short)(256.0 / (transitionMs / 16.0));
                 writebuf[1] = (byte)transitionMs;
 
                 onMs = (short)(onMs / 16);
@@ -202,7 +202,7 @@ private void EnumTimer_Elapsed(object sender, ElapsedEventArgs e)
             {
                 if (brightnessNew != 0) writebuf[0] = 0x3F;
                 if (transitionMs > 4096) transitionMs = 4096;
-                else transitionMs = (short)(256.0 / ((double)transitionMs / 16.0));
+                else transitionMs = (short)(256.0 / (transitionMs / 16.0));
                 writebuf[1] = (byte)transitionMs;
 
                 keepMs = (short)(keepMs / 16);
@@ -240,7 +240,7 @@ private void EnumTimer_Elapsed(object sender, ElapsedEventArgs e)
         if (DeviceID == 0) DEV = 0x2A;
         else DEV = 0x2B;
 
-        if (Bridge.ReadIICdataReg(ID, DEV, w_value, (int)Readcount, ref d_ref) == 0x22)
+        if (Bridge.ReadIICdataReg(ID, DEV, w_value, Readcount, ref d_ref) == 0x22)
         {
             byte[] r_value = d_ref as byte[];
             for (int i = 0; i < Readcount; i++)
@@ -254,7 +254,6 @@ private void EnumTimer_Elapsed(object sender, ElapsedEventArgs e)
 
     bool RapWrite(int DeviceID, byte RapAddress, byte Writecount, byte[] SBUF)
     {
-        object d_ref;
         int DEV;
         byte[] data_buff = new byte[Writecount + 1];
 
@@ -265,9 +264,7 @@ private void EnumTimer_Elapsed(object sender, ElapsedEventArgs e)
         for (int i = 0; i < Writecount; i++)
             data_buff[i + 1] = SBUF[i];
 
-        d_ref = Bridge.SendIICdata(ID, DEV, data_buff);
-        
-        if ((int)d_ref != 0x22)
+        if ((int)Bridge.SendIICdata(ID, DEV, data_buff) != 0x22)
         {
             return false;
         }
